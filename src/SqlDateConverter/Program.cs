@@ -118,7 +118,7 @@ namespace Privobex.BuildMaster.SqlDateConverter
 			for (int year = fromYear; year <= toYear; year++)
 			{
 				var yearStart = new DateTime(year, 1, 1, 0, 0, 0);
-				var rule = rules.Where(r => r.DateStart <= yearStart && r.DateEnd > yearStart).FirstOrDefault();
+				var rule = rules.Where(r => r.DateStart < yearStart.AddYears(1) && r.DateEnd > yearStart).FirstOrDefault();
 				if (rule == null)
 				{
 					yield return new AdjustmentRange
