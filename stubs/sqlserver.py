@@ -66,10 +66,7 @@ class Client(socketserver.StreamRequestHandler):
         try:
             while (request := self.receive()):
                 reply = self.answer(*request)
-                for i in range(0, len(reply), 4088):
-                    part = reply[i:i + 4088]
-                    last = i + 4088 >= len(reply)
-                    self.wfile.write(struct.pack('>BBHHBB', 4, last, len(part) + 8, 0, (i // 4088 + 1) % 256, 0) + part)
+                self.wfile.write(struct.pack('>BBHHBB', 4, 1, len(reply) + 8, 0, 1, 0) + reply)
         finally:
             self.db.close()
 
@@ -112,15 +109,11 @@ class Client(socketserver.StreamRequestHandler):
         sql = re.sub(r'fn_listextendedproperty\(.*?\)', 'ExtendedProperties', sql, flags=re.I)
         sql = re.sub(r'DATEADD\(mi,', 'DATEADD(', sql, flags=re.I)
         reply, count = b'', 0
-        try:
-            for statement in re.split(STATEMENT, sql, flags=re.I):
-                statement = re.sub(UPDATE_JOIN, r'UPDATE \3 AS \1 SET \2 FROM \4 WHERE (\6) AND (\5)', statement, flags=re.I | re.S)
-                cursor = self.db.execute(statement, parameters)
-                count += max(cursor.rowcount, 0)
-                reply += result(cursor) if cursor.description else b''
-        finally:
-            for table in tables:
-                self.db.execute('DROP TABLE IF EXISTS temp.' + table)
+        for statement in re.split(STATEMENT, sql, flags=re.I):
+            statement = re.sub(UPDATE_JOIN, r'UPDATE \3 AS \1 SET \2 FROM \4 WHERE (\6) AND (\5)', statement, flags=re.I | re.S)
+            cursor = self.db.execute(statement, parameters)
+            count += max(cursor.rowcount, 0)
+            reply += result(cursor) if cursor.description else b''
         return reply + done(count)
 
 

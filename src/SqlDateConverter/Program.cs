@@ -118,7 +118,8 @@ namespace Privobex.BuildMaster.SqlDateConverter
 			for (int year = fromYear; year <= toYear; year++)
 			{
 				var yearStart = new DateTime(year, 1, 1, 0, 0, 0);
-				var rule = rules.Where(r => r.DateStart < yearStart.AddYears(1) && r.DateEnd > yearStart).FirstOrDefault();
+				var yearRules = rules.Where(r => r.DateStart < yearStart.AddYears(1) && r.DateEnd > yearStart);
+				var rule = yearRules.FirstOrDefault();
 				if (rule == null)
 				{
 					yield return new AdjustmentRange
@@ -130,28 +131,32 @@ namespace Privobex.BuildMaster.SqlDateConverter
 				}
 				else
 				{
-					var dstStart = GetSpecificTransitionTime(rule.DaylightTransitionStart, year);
+					var dstStart = GetSpecificTransitionTime(yearRules.Last().DaylightTransitionStart, year);
 					var dstEnd = GetSpecificTransitionTime(rule.DaylightTransitionEnd, year);
+					var daylight = rule.DaylightDelta;
+					var standard = TimeSpan.Zero;
+					if (dstStart > dstEnd) // daylight time over the new year
+						(dstStart, dstEnd, daylight, standard) = (dstEnd, dstStart, standard, daylight);
 
 					yield return new AdjustmentRange
 					{
 						Start = yearStart,
 						End = dstStart,
-						Offset = local.BaseUtcOffset
+						Offset = local.BaseUtcOffset + standard
 					};
 
 					yield return new AdjustmentRange
 					{
 						Start = dstStart,
 						End = dstEnd,
-						Offset = local.BaseUtcOffset + rule.DaylightDelta
+						Offset = local.BaseUtcOffset + daylight
 					};
 
 					yield return new AdjustmentRange
 					{
 						Start = dstEnd,
 						End = yearStart.AddYears(1),
-						Offset = local.BaseUtcOffset
+						Offset = local.BaseUtcOffset + standard
 					};
 				}
 			}

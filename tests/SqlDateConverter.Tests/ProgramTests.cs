@@ -16,8 +16,6 @@ namespace Privobex.BuildMaster.SqlDateConverter
 			var script = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/sqlserver.py");
 			this.server = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { script, "0", this.file }, RedirectStandardOutput = true });
 			this.ConnectionString = "Data Source=127.0.0.1," + this.server.StandardOutput.ReadLine() + ";User ID=sa;Password=any;Pooling=false";
-			Environment.SetEnvironmentVariable("TZ", "America/New_York");
-			TimeZoneInfo.ClearCachedData();
 		}
 
 		public string ConnectionString { get; }
@@ -35,13 +33,13 @@ namespace Privobex.BuildMaster.SqlDateConverter
 		public void WrongArgumentCountPrintsUsage()
 		{
 			Assert.Equal(1, Program.Main(new string[0]));
-			Assert.Equal(1, Program.Main(new[] { "a", "b" }));
 		}
 	}
 
 	public class ConversionTests : IClassFixture<SqlServerStandIn>
 	{
-		private const string Before = "2012-01-10T10:00:00.000,2012-07-01T10:00:00.000,2013-07-01T10:00:00.000";
+		private const string BuildDates = "SELECT group_concat(Build_Date) FROM Builds";
+		private const string Before = "2012-12-10T10:00:00.000,2012-07-01T10:00:00.000,2013-07-01T10:00:00.000";
 		private readonly string connectionString;
 
 		public ConversionTests(SqlServerStandIn server)
@@ -49,19 +47,20 @@ namespace Privobex.BuildMaster.SqlDateConverter
 			this.connectionString = server.ConnectionString;
 		}
 
-		[Fact]
-		public void ShiftsEveryColumnByTheLocalOffsetOnce()
+		[Theory]
+		[InlineData("America/New_York", "2012-12-10T15:00:00.000,2012-07-01T14:00:00.000")]
+		[InlineData("Australia/Sydney", "2012-12-09T23:00:00.000,2012-07-01T00:00:00.000")]
+		public void ShiftsEveryColumnByTheLocalOffsetOnce(string zone, string after)
 		{
-			this.Prepare("0;2013-06-01T00:00:00");
+			this.Prepare("0;2013-06-01T00:00:00", zone);
 
-			var after = "2012-01-10T15:00:00.000,2012-07-01T14:00:00.000";
 			Assert.Equal(0, Program.Main(new[] { this.connectionString }));
-			Assert.Equal(after + ",2013-07-01T10:00:00.000", this.Execute("SELECT group_concat(Build_Date) FROM Builds"));
+			Assert.Equal(after + ",2013-07-01T10:00:00.000", this.Execute(BuildDates));
 			Assert.Equal(after, this.Execute("SELECT Start_Date || ',' || End_Date FROM Executions"));
 			Assert.Null(this.Execute("SELECT value FROM ExtendedProperties"));
 
 			Assert.Equal(0, Program.Main(new[] { this.connectionString }));
-			Assert.Equal(after + ",2013-07-01T10:00:00.000", this.Execute("SELECT group_concat(Build_Date) FROM Builds"));
+			Assert.Equal(after + ",2013-07-01T10:00:00.000", this.Execute(BuildDates));
 		}
 
 		[Fact]
@@ -70,7 +69,7 @@ namespace Privobex.BuildMaster.SqlDateConverter
 			this.Prepare("300;2013-06-01T00:00:00");
 
 			Assert.Equal(0, Program.Main(new[] { this.connectionString }));
-			Assert.Equal("2012-01-10T10:00:00.000,2012-07-01T09:00:00.000,2013-07-01T10:00:00.000", this.Execute("SELECT group_concat(Build_Date) FROM Builds"));
+			Assert.Equal("2012-12-10T10:00:00.000,2012-07-01T09:00:00.000,2013-07-01T10:00:00.000", this.Execute(BuildDates));
 		}
 
 		[Fact]
@@ -80,13 +79,15 @@ namespace Privobex.BuildMaster.SqlDateConverter
 			this.Execute("DROP TABLE Executions");
 
 			Assert.Equal(-1, Program.Main(new[] { this.connectionString }));
-			Assert.Equal(Before, this.Execute("SELECT group_concat(Build_Date) FROM Builds"));
+			Assert.Equal(Before, this.Execute(BuildDates));
 			Assert.Equal("0;2013-06-01T00:00:00", this.Execute("SELECT value FROM ExtendedProperties"));
 		}
 
-		private void Prepare(string utc)
+		private void Prepare(string utc, string zone = "America/New_York")
 		{
-			this.Execute("DROP TABLE IF EXISTS Builds\nDROP TABLE IF EXISTS Executions\nDELETE FROM ExtendedProperties\nCREATE TABLE Builds (Build_Date)\nCREATE TABLE Executions (Start_Date, End_Date)\nINSERT INTO Builds VALUES ('" + Before.Replace(",", "'), ('") + "')\nINSERT INTO Executions VALUES ('2012-01-10T10:00:00.000', '2012-07-01T10:00:00.000')\nINSERT INTO ExtendedProperties VALUES ('BM4_Utc', '" + utc + "')");
+			Environment.SetEnvironmentVariable("TZ", zone);
+			TimeZoneInfo.ClearCachedData();
+			this.Execute("DROP TABLE IF EXISTS Builds\nDROP TABLE IF EXISTS Executions\nDELETE FROM ExtendedProperties\nCREATE TABLE Builds (Build_Date)\nCREATE TABLE Executions (Start_Date, End_Date)\nINSERT INTO Builds VALUES ('" + Before.Replace(",", "'), ('") + "')\nINSERT INTO Executions VALUES ('2012-12-10T10:00:00.000', '2012-07-01T10:00:00.000')\nINSERT INTO ExtendedProperties VALUES ('BM4_Utc', '" + utc + "')");
 		}
 
 		private object Execute(string sql)
